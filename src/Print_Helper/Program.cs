@@ -161,6 +161,7 @@ namespace Altelor.PrintHelper
 
                 // Download queued print jobs
                 var response = await httpClient.GetAsync(new Uri(httpClient.BaseAddress, endpoint)).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
                 if (response.IsSuccessStatusCode)
                 {
                     using (var stream = await response.Content.ReadAsStreamAsync())

@@ -35,11 +35,12 @@ namespace Altelor.PrintHelper.Tests
         }
 
         [Fact]
-        public void RefusedCredentialsLeaveNothingToPrint()
+        public void RefusedCredentialsAreLoggedAsAnError()
         {
             var (server, console) = Run("another password", ("Office", TwoPagePdf()));
 
-            Assert.Contains("Nothing to print.", console);
+            Assert.Contains("Uncaught exception", console);
+            Assert.DoesNotContain("Nothing to print.", console);
             Assert.DoesNotContain("PUT", server);
         }
 
