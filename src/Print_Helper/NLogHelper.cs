@@ -42,14 +42,14 @@ namespace Altelor.PrintHelper
             // Console target
             if (!(config.FindTargetByName("Console") is ConsoleTarget))
             {
-                var logconsoleTarget = new ConsoleTarget
+                var logConsoleTarget = new ConsoleTarget
                 {
                     Layout = new SimpleLayout("${message}")
                 };
-                config.AddTarget("Console", logconsoleTarget);
+                config.AddTarget("Console", logConsoleTarget);
 
-                var logconsoleRule = new LoggingRule("*", LogLevel.Trace, logconsoleTarget);
-                config.LoggingRules.Add(logconsoleRule);
+                var logConsoleRule = new LoggingRule("*", LogLevel.Trace, logConsoleTarget);
+                config.LoggingRules.Add(logConsoleRule);
             }
 
             LogManager.Configuration = config;
