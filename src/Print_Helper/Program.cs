@@ -51,9 +51,9 @@ namespace Altelor.PrintHelper
                 return;
             }
 
-            readsettings();
+            ReadSettings();
 
-            void readsettings()
+            void ReadSettings()
             {
                 endpoint = ConfigurationManager.AppSettings["Endpoint"];
                 username = ConfigurationManager.AppSettings["Username"];
