@@ -44,8 +44,8 @@ namespace Altelor.PrintHelper
             NLogHelper.ConfigureNLog();
             Logger.Info("Starting Altelor Print Helper...");
 
-            var processes = Process.GetProcesses().Count(p => p.ProcessName.Contains("Altelor.PrintHelper"));
-            if (processes > 1)
+            var processCount = Process.GetProcesses().Count(p => p.ProcessName.Contains("Altelor.PrintHelper"));
+            if (processCount > 1)
             {
                 Logger.Warn("Instance of Altelor Print Helper is already running. Terminating.");
                 return;
