@@ -148,19 +148,19 @@ namespace Altelor.PrintHelper
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
                     "Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(username + ":" + password)));
 
-                var endpoint = $"internal/print-jobs";
+                var relativeUri = "internal/print-jobs";
                 if (printerNames != null && printerNames.Any())
                 {
-                    endpoint += "?";
+                    relativeUri += "?";
                     foreach (var pn in printerNames)
                     {
-                        endpoint += $"printerName={WebUtility.UrlEncode(pn)}&";
+                        relativeUri += $"printerName={WebUtility.UrlEncode(pn)}&";
                     }
                 }
-                endpoint = endpoint.Trim('&');
+                relativeUri = relativeUri.Trim('&');
 
                 // Download queued print jobs
-                var response = await httpClient.GetAsync(new Uri(httpClient.BaseAddress, endpoint)).ConfigureAwait(false);
+                var response = await httpClient.GetAsync(new Uri(httpClient.BaseAddress, relativeUri)).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 if (response.IsSuccessStatusCode)
                 {
