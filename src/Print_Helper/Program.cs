@@ -169,9 +169,7 @@ namespace Altelor.PrintHelper
                     using (var jsonTextReader = new JsonTextReader(sr))
                     {
                         var serializer = new JsonSerializer();
-                        var results = serializer.Deserialize<List<(int id, byte[] printData, string printerName)>>(jsonTextReader);
-
-                        return results;
+                        return serializer.Deserialize<List<(int id, byte[] printData, string printerName)>>(jsonTextReader);
                     }
                 }
             }
@@ -188,9 +186,7 @@ namespace Altelor.PrintHelper
         {
             using (var pdfViewer = new PdfViewer())
             {
-                var memoryStream = new MemoryStream(printData);
-
-                pdfViewer.LoadDocument(memoryStream);
+                pdfViewer.LoadDocument(new MemoryStream(printData));
                 var settings = new PdfPrinterSettings(new System.Drawing.Printing.PrinterSettings { PrinterName = printerName })
                 {
                     EnableLegacyPrinting = true
